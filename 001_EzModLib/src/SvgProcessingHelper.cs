@@ -94,7 +94,7 @@ namespace EzModLib
                     linearGradient.Children.Add(stop1);
                     linearGradient.Children.Add(stop2);
 
-                    linearGradient.GradientUnits = SvgCoordinateUnits.Inherit;
+                    linearGradient.GradientUnits = SvgCoordinateUnits.ObjectBoundingBox;
                     linearGradient.X1 = new SvgUnit(0);
                     linearGradient.Y1 = new SvgUnit(0);
                     linearGradient.X2 = new SvgUnit(1);

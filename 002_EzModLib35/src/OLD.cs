@@ -378,6 +378,24 @@ namespace EzModLib35 {
 
         public string AddOutlineToPng(string inputImagePath, string outputImagePath, System.Drawing.Color outlineColor) {
             try {
+                using (System.Drawing.Bitmap source = new System.Drawing.Bitmap(inputImagePath))
+                using (System.Drawing.Bitmap result = new System.Drawing.Bitmap(source)) {
+                    // Paint each transparent pixel that touches the shape (8 neighbours)
+                    for (int y = 0; y < source.Height; y++) {
+                        for (int x = 0; x < source.Width; x++) {
+                            bool touchesShape = false;
+                            for (int ny = Math.Max(y - 1, 0); ny <= Math.Min(y + 1, source.Height - 1); ny++) {
+                                for (int nx = Math.Max(x - 1, 0); nx <= Math.Min(x + 1, source.Width - 1); nx++) {
+                                    touchesShape |= source.GetPixel(nx, ny).A != 0;
+                                }
+                            }
+                            if (touchesShape && source.GetPixel(x, y).A == 0) {
+                                result.SetPixel(x, y, outlineColor);
+                            }
+                        }
+                    }
+                    result.Save(outputImagePath, System.Drawing.Imaging.ImageFormat.Png);
+                }
 
                 // Retornar
                 return "Outline added to PNG image.";

@@ -55,7 +55,7 @@ namespace EzModLib35
                     var gradient = new SvgLinearGradientServer();
                     gradient.Children.Add(new SvgGradientStop { Offset = new SvgUnit(0), StopColor = new SvgColourServer(startColor) });
                     gradient.Children.Add(new SvgGradientStop { Offset = new SvgUnit(1), StopColor = new SvgColourServer(endColor) });
-                    gradient.GradientUnits = SvgCoordinateUnits.UserSpaceOnUse;
+                    gradient.GradientUnits = SvgCoordinateUnits.ObjectBoundingBox;
                     gradient.X1 = new SvgUnit(0);
                     gradient.Y1 = new SvgUnit(0);
                     gradient.X2 = new SvgUnit(1);
