@@ -86,73 +86,70 @@ namespace EzModLib.Tests
                 + Files.Png(Path.Combine(folder, "blue.png"), 6, 4, (new Rectangle(0, 0, 6, 4), Color.Blue));
         }
 
-        // combine(outputPath, returnMode): mode 0 saves, mode 1 returns the same PNG in Base64, others throw
-        static Bitmap Combine(Func<string, int, string> combine, string output)
+        // Each combine(outputPath, returnMode): mode 0 saves the PNG, 1 returns the same PNG in Base64, others throw
+        static void AssertCombines(string output, Action<Bitmap> check, params Func<string, int, string>[] combines)
         {
-            Assert.Equal("File saved to " + output, combine(output, 0));
-            byte[] saved = File.ReadAllBytes(output);
-            Assert.Equal(saved, Convert.FromBase64String(combine(output, 1)));
-            Assert.Throws<ArgumentException>(() => combine(output, 2));
-            return Files.Load(output);
+            foreach (var combine in combines)
+            {
+                Assert.Equal("File saved to " + output, combine(output, 0));
+                byte[] saved = File.ReadAllBytes(output);
+                Assert.Equal(saved, Convert.FromBase64String(combine(output, 1)));
+                Assert.Throws<ArgumentException>(() => combine(output, 2));
+                using (Bitmap image = Files.Load(output))
+                {
+                    check(image);
+                }
+            }
         }
 
         [Fact]
         public void CombineImagesHorizontallyStretchScalesAndCentres()
         {
             string folder = Files.TempFolder(), paths = Images(folder), output = Path.Combine(folder, "out.png");
-            foreach (Func<string, int, string> combine in new Func<string, int, string>[] {
-                (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesHorizontallyStretch(paths, o, 2, m, 2f, 1f),
-                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesHorizontallyStretch(paths, o, 2, m, 2f, 1f) })
+            AssertCombines(output, image =>
             {
-                using (Bitmap image = Combine(combine, output))
-                {
-                    Assert.Equal(new Size(34, 6), image.Size);
-                    Files.AssertPixels(image, Color.Red, (10, 3));
-                    Files.AssertPixels(image, Separator, (20, 0), (21, 5));
-                    Files.AssertPixels(image, Color.Blue, (28, 2));
-                    Files.AssertPixels(image, Transparent, (28, 0));
-                }
-            }
+                Assert.Equal(new Size(34, 6), image.Size);
+                Files.AssertPixels(image, Color.Red, (10, 3));
+                Files.AssertPixels(image, Separator, (20, 0), (21, 5));
+                Files.AssertPixels(image, Color.Blue, (28, 2));
+                Files.AssertPixels(image, Transparent, (28, 0));
+            },
+                (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesHorizontallyStretch(paths, o, 2, m, 2f, 1f),
+                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesHorizontallyStretch(paths, o, 2, m, 2f, 1f));
         }
 
         [Fact]
         public void CombineImagesVerticallyStacksAtOwnSize()
         {
             string folder = Files.TempFolder(), paths = Images(folder), output = Path.Combine(folder, "out.png");
-            foreach (Func<string, int, string> combine in new Func<string, int, string>[] {
-                (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVertically(paths, o, 2, m),
-                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVertically(paths, o, 2, m) })
+            AssertCombines(output, image =>
             {
-                using (Bitmap image = Combine(combine, output))
-                {
-                    Assert.Equal(new Size(10, 12), image.Size);
-                    Files.AssertPixels(image, Color.Red, (5, 3));
-                    Files.AssertPixels(image, Separator, (0, 6), (9, 7));
-                    Files.AssertPixels(image, Color.Blue, (3, 10));
-                    Files.AssertPixels(image, Transparent, (8, 10));
-                }
-            }
+                Assert.Equal(new Size(10, 12), image.Size);
+                Files.AssertPixels(image, Color.Red, (5, 3));
+                Files.AssertPixels(image, Separator, (0, 6), (9, 7));
+                Files.AssertPixels(image, Color.Blue, (3, 10));
+                Files.AssertPixels(image, Transparent, (8, 10));
+            },
+                (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVertically(paths, o, 2, m),
+                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVertically(paths, o, 2, m));
         }
 
         [Fact]
         public void CombineImagesVerticallyStretchScalesEachImage()
         {
             string folder = Files.TempFolder(), paths = Images(folder), output = Path.Combine(folder, "out.png");
-            foreach (Func<string, int, string> combine in new Func<string, int, string>[] {
+            AssertCombines(output, image =>
+            {
+                Assert.Equal(new Size(10, 22), image.Size);
+                Files.AssertPixels(image, Color.Red, (5, 6));
+                Files.AssertPixels(image, Separator, (0, 12), (9, 13));
+                Files.AssertPixels(image, Color.Blue, (3, 18));
+                Files.AssertPixels(image, Transparent, (8, 18));
+            },
                 (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVerticallyStretch(paths, o, 2, m, 1f, 2f),
                 (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVerticallyStretch(paths, o, 2, m, 1f, 2f),
                 (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVerticallyStretch_bak(paths, o, 2, m, 1f, 2f),
-                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVerticallyStretch_bak(paths, o, 2, m, 1f, 2f) })
-            {
-                using (Bitmap image = Combine(combine, output))
-                {
-                    Assert.Equal(new Size(10, 22), image.Size);
-                    Files.AssertPixels(image, Color.Red, (5, 6));
-                    Files.AssertPixels(image, Separator, (0, 12), (9, 13));
-                    Files.AssertPixels(image, Color.Blue, (3, 18));
-                    Files.AssertPixels(image, Transparent, (8, 18));
-                }
-            }
+                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVerticallyStretch_bak(paths, o, 2, m, 1f, 2f));
         }
 
         [Fact]
@@ -163,19 +160,16 @@ namespace EzModLib.Tests
             string banded = Files.Png(Path.Combine(folder, "banded.png"), 4, 12, (new Rectangle(0, 0, 4, 12), Color.Black),
                 (new Rectangle(0, 2, 4, 4), Color.White), (new Rectangle(0, 8, 4, 2), Color.White));
             string paths = banded + "," + Files.Png(Path.Combine(folder, "blue.png"), 6, 4, (new Rectangle(0, 0, 6, 4), Color.Blue));
-            foreach (Func<string, int, string> combine in new Func<string, int, string>[] {
-                (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(paths, o, 2, m, 1f, 1f, 3),
-                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(paths, o, 2, m, 1f, 1f, 3) })
+            AssertCombines(output, image =>
             {
-                using (Bitmap image = Combine(combine, output))
-                {
-                    Assert.Equal(new Size(6, 14), image.Size);
-                    Files.AssertPixels(image, Color.Black, (1, 1), (1, 2), (1, 6), (1, 7));
-                    Files.AssertPixels(image, Color.White, (1, 4), (1, 5));
-                    Files.AssertPixels(image, Separator, (0, 8), (5, 9));
-                    Files.AssertPixels(image, Color.Blue, (3, 12));
-                }
-            }
+                Assert.Equal(new Size(6, 14), image.Size);
+                Files.AssertPixels(image, Color.Black, (1, 1), (1, 2), (1, 6), (1, 7));
+                Files.AssertPixels(image, Color.White, (1, 4), (1, 5));
+                Files.AssertPixels(image, Separator, (0, 8), (5, 9));
+                Files.AssertPixels(image, Color.Blue, (3, 12));
+            },
+                (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(paths, o, 2, m, 1f, 1f, 3),
+                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(paths, o, 2, m, 1f, 1f, 3));
         }
 
         [Fact]
