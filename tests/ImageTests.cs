@@ -62,7 +62,10 @@ namespace EzModLib.Tests
             {
                 Assert.Equal(new Size(82, 82), shadowed.Size);
                 Files.AssertPixels(shadowed, Color.Blue, (40, 40));
-                Files.AssertPixels(shadowed, Color.Green, (65, 40), (40, 65));
+                foreach (Color shadow in new[] { shadowed.GetPixel(65, 40), shadowed.GetPixel(40, 65) })
+                {
+                    Assert.True(shadow.A == 50 && shadow.R == 0 && shadow.G > 120 && shadow.B == 0, "semi-transparent green shadow: " + shadow);
+                }
                 Files.AssertPixels(shadowed, Transparent, (14, 40), (67, 40));
             }
         }
@@ -170,6 +173,12 @@ namespace EzModLib.Tests
             },
                 (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(paths, o, 2, m, 1f, 1f, 3),
                 (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(paths, o, 2, m, 1f, 1f, 3));
+
+            // An all-white image is one tall band with nothing around it: it stays whole
+            string white = Files.Png(Path.Combine(folder, "white.png"), 4, 4, (new Rectangle(0, 0, 4, 4), Color.White));
+            AssertCombines(output, image => Assert.Equal(new Size(4, 4), image.Size),
+                (o, m) => new EzModLib.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(white, o, 2, m, 1f, 1f, 3),
+                (o, m) => new EzModLib35.SvgProcessingHelper().CombineImagesVerticallyStretchCrop(white, o, 2, m, 1f, 1f, 3));
         }
 
         [Fact]

@@ -43,16 +43,25 @@ namespace EzModLib
 
             if (geffect) { 
                 // Add glossy effect
-                bitmap = AddGlossyEffectBox(bitmap);
+                using (var plainBitmap = bitmap)
+                {
+                    bitmap = AddGlossyEffectBox(plainBitmap);
+                }
             }
 
             if (applyShadow) {
-                bitmap = AddShadowEffect(bitmap, shadowColor);
+                using (var unshadowedBitmap = bitmap)
+                {
+                    bitmap = AddShadowEffect(unshadowedBitmap, shadowColor);
+                }
 
             }
 
             // Save the modified bitmap
-            bitmap.Save(outputFilePath, ImageFormat.Png);
+            using (bitmap)
+            {
+                bitmap.Save(outputFilePath, ImageFormat.Png);
+            }
         }
 
         private Bitmap AddShadowEffect(Bitmap original, Color cshadowColor)
@@ -73,11 +82,16 @@ namespace EzModLib
                     Color pixel = original.GetPixel(x, y);
                     if (pixel.A > 0)
                     {
-                        g.FillRectangle(new SolidBrush(Color.FromArgb(pixel.A, shadowColor.R, shadowColor.G, shadowColor.B)), x + shadowOffset, y + shadowOffset, 1, 1);
-                        g.FillRectangle(new SolidBrush(pixel), x, y, 1, 1);
+                        using (var shadowBrush = new SolidBrush(Color.FromArgb(pixel.A * shadowColor.A / 255, shadowColor.R, shadowColor.G, shadowColor.B)))
+                        using (var pixelBrush = new SolidBrush(pixel))
+                        {
+                            g.FillRectangle(shadowBrush, x + shadowOffset, y + shadowOffset, 1, 1);
+                            g.FillRectangle(pixelBrush, x, y, 1, 1);
+                        }
                     }
                 }
             }
+            g.Dispose();
             return shadowedImage;
         }
         private void ChangeBaseColor(SvgElement element, Color startColor, Color endColor, bool applyGradient)
@@ -341,7 +355,7 @@ namespace EzModLib
             using (var firstImage = Image.FromFile(imagePaths[0]))
             {
                 int totalWidth = firstImage.Width;
-                int totalHeight = imagePaths.Sum(path => Image.FromFile(path).Height) + (hsepLineWidth * (imagePaths.Length - 1));
+                int totalHeight = imagePaths.Sum(path => { using (var image = Image.FromFile(path)) { return image.Height; } }) + (hsepLineWidth * (imagePaths.Length - 1));
 
                 using (var finalImage = new Bitmap(totalWidth, totalHeight))
                 {
@@ -537,6 +551,7 @@ namespace EzModLib
                     int newWidth = (int)(croppedImage.Width * horizontalScaleFactor);
                     int newHeight = (int)(croppedImage.Height * verticalScaleFactor);
                     croppedImages.Add(new Bitmap(croppedImage, newWidth, newHeight));
+                    croppedImage.Dispose();
                     sizes.Add((newWidth, newHeight));
                 }
             }
@@ -647,7 +662,7 @@ namespace EzModLib
                 }
             }
 
-            if (rowsToInclude.Count < height)
+            if (rowsToInclude.Count > 0 && rowsToInclude.Count < height)
             {
                 // Create a new bitmap for the cropped image
                 Bitmap croppedBmp = new Bitmap(width, rowsToInclude.Count);
@@ -665,6 +680,7 @@ namespace EzModLib
                     }
                 }
 
+                bmp.Dispose();
                 return croppedBmp;
             }
             else return bmp;
@@ -675,8 +691,8 @@ namespace EzModLib
         {
             var imagePaths = imagePathsCommaSeparated.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(path => path.Trim()).ToArray();
             var hsepLineWidth = lineheight;
-            int totalHeight = (int)(imagePaths.Sum(path => Image.FromFile(path).Height * verticalScaleFactor) + hsepLineWidth * (imagePaths.Length - 1));
-            int maxWidth = (int)imagePaths.Max(path => Image.FromFile(path).Width * horizontalScaleFactor);
+            int totalHeight = (int)(imagePaths.Sum(path => { using (var image = Image.FromFile(path)) { return image.Height * verticalScaleFactor; } }) + hsepLineWidth * (imagePaths.Length - 1));
+            int maxWidth = (int)imagePaths.Max(path => { using (var image = Image.FromFile(path)) { return image.Width * horizontalScaleFactor; } });
 
             using (var finalImage = new Bitmap(maxWidth, totalHeight))
             {

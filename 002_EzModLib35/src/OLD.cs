@@ -48,12 +48,12 @@ namespace EzModLib35 {
 
         public void Decompress(string zipName, string outputFolder, string password, string libraryPath) {
             ThreadPool.QueueUserWorkItem(_ => {
-                SevenZipCompressor.SetLibraryPath(libraryPath);
                 DateTime startTime = DateTime.Now;
 
                 try {
                     // Log para verificar o caminho e inicialização
                     LogMessage("Setting library path...");
+                    SevenZipCompressor.SetLibraryPath(libraryPath);
 
                     // Verifica se o arquivo existe
                     if (!File.Exists(zipName)) {
@@ -125,12 +125,12 @@ namespace EzModLib35 {
 
         public void Compress(string zipName, string folderPath, string compressionLevel, string password, string libraryPath) {
             ThreadPool.QueueUserWorkItem(_ => {
-                SevenZipCompressor.SetLibraryPath(libraryPath);
                 DateTime startTime = DateTime.Now;
 
                 try {
                     // Log para verificar o caminho e inicialização
                     LogMessage("Setting library path...");
+                    SevenZipCompressor.SetLibraryPath(libraryPath);
                     if (!Directory.Exists(folderPath)) {
                         LogMessage("Folder not found: " + folderPath);
                         throw new DirectoryNotFoundException($"The folder {folderPath} does not exist.");

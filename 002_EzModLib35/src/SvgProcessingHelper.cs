@@ -34,14 +34,19 @@ namespace EzModLib35
 
             // Apply glossy effect on higher resolution bitmap
             if (geffect) {
-                tempBitmap = AddGlossyEffectBox(tempBitmap);
+                using (Bitmap plainBitmap = tempBitmap)
+                {
+                    tempBitmap = AddGlossyEffectBox(plainBitmap);
+                }
             }
 
             // Create final resized bitmap
-            Bitmap finalBitmap = new Bitmap(tempBitmap, new Size(width, height));
-
-            // Save to output file
-            finalBitmap.Save(outputFilePath, ImageFormat.Png);
+            using (tempBitmap)
+            using (Bitmap finalBitmap = new Bitmap(tempBitmap, new Size(width, height)))
+            {
+                // Save to output file
+                finalBitmap.Save(outputFilePath, ImageFormat.Png);
+            }
             return "done!";
         }
 
@@ -347,7 +352,7 @@ namespace EzModLib35
             using (Image first = Image.FromFile(paths[0]))
             {
                 int combinedWidth = first.Width; // Assuming all images have the same width
-                int combinedHeight = paths.Sum(path => Image.FromFile(path).Height) + lineHeight * (paths.Length - 1);
+                int combinedHeight = paths.Sum(path => { using (Image img = Image.FromFile(path)) { return img.Height; } }) + lineHeight * (paths.Length - 1);
 
                 using (Bitmap combinedBitmap = new Bitmap(combinedWidth, combinedHeight))
                 {
@@ -571,6 +576,7 @@ namespace EzModLib35
                     int scaledWidth = (int)(croppedImg.Width * horizontalScaleFactor);
                     int scaledHeight = (int)(croppedImg.Height * verticalScaleFactor);
                     processedImages.Add(new Bitmap(croppedImg, scaledWidth, scaledHeight));
+                    croppedImg.Dispose();
                     imageSizes.Add((scaledWidth, scaledHeight));
                 }
             }
@@ -674,7 +680,7 @@ namespace EzModLib35
                 }
             }
 
-            if (linesToKeep.Count < height)
+            if (linesToKeep.Count > 0 && linesToKeep.Count < height)
             {
                 Bitmap croppedBitmap = new Bitmap(width, linesToKeep.Count);
                 using (Graphics g = Graphics.FromImage(croppedBitmap))
@@ -690,6 +696,7 @@ namespace EzModLib35
                         newY++;
                     }
                 }
+                bmp.Dispose();
                 return croppedBitmap;
             }
             return bmp; // Return the original if no cropping is done
@@ -712,8 +719,8 @@ namespace EzModLib35
                                                       .ToArray();
 
             int lineHeight = lineheight;
-            int totalHeight = (int)(paths.Sum(path => Image.FromFile(path).Height * verticalScaleFactor) + lineHeight * (paths.Length - 1));
-            int maxWidth = (int)paths.Max(path => Image.FromFile(path).Width * horizontalScaleFactor);
+            int totalHeight = (int)(paths.Sum(path => { using (Image img = Image.FromFile(path)) { return img.Height * verticalScaleFactor; } }) + lineHeight * (paths.Length - 1));
+            int maxWidth = (int)paths.Max(path => { using (Image img = Image.FromFile(path)) { return img.Width * horizontalScaleFactor; } });
 
             using (Bitmap combinedBitmap = new Bitmap(maxWidth, totalHeight))
             {
