@@ -22,10 +22,7 @@ namespace EzModLib
             // Load the SVG file
             var svgDocument = SvgDocument.Open(inputFilePath);
 
-            // Use the supplied light version of the base color
-            Color lightBaseColor = lightbaseColor;
-
-            ChangeBaseColor(svgDocument, baseColor, lightBaseColor, applyGradient);
+            ChangeBaseColor(svgDocument, baseColor, lightbaseColor, applyGradient);
 
             // Add outline if strokeWidth is not negative
             if (strokeWidth >= 0)
@@ -274,7 +271,6 @@ namespace EzModLib
         public string CombineImagesHorizontallyStretch(string imagePathsCommaSeparated, string outputPath, int lineWidth, int returnMode, float horizontalScaleFactor, float verticalScaleFactor)
         {
             var imagePaths = imagePathsCommaSeparated.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(path => path.Trim()).ToArray();
-            var vsepLineWidth = lineWidth;
 
             var sizes = new List<(int Width, int Height)>();
 
@@ -289,7 +285,7 @@ namespace EzModLib
             }
 
 
-            int totalWidth = sizes.Sum(size => size.Width) + (vsepLineWidth * (imagePaths.Length - 1));
+            int totalWidth = sizes.Sum(size => size.Width) + (lineWidth * (imagePaths.Length - 1));
             int maxHeight = sizes.Max(size => size.Height);
 
             using (var finalImage = new Bitmap(totalWidth, maxHeight))
@@ -350,12 +346,11 @@ namespace EzModLib
         public string CombineImagesVertically(string imagePathsCommaSeparated, string outputPath, int lineheight, int returnMode)
         {
             var imagePaths = imagePathsCommaSeparated.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(path => path.Trim()).ToArray();
-            var hsepLineWidth = lineheight;
 
             using (var firstImage = Image.FromFile(imagePaths[0]))
             {
                 int totalWidth = firstImage.Width;
-                int totalHeight = imagePaths.Sum(path => { using (var image = Image.FromFile(path)) { return image.Height; } }) + (hsepLineWidth * (imagePaths.Length - 1));
+                int totalHeight = imagePaths.Sum(path => { using (var image = Image.FromFile(path)) { return image.Height; } }) + (lineheight * (imagePaths.Length - 1));
 
                 using (var finalImage = new Bitmap(totalWidth, totalHeight))
                 {
@@ -374,9 +369,9 @@ namespace EzModLib
                                 {
                                     using (var brush = new SolidBrush(Color.DarkGray))
                                     {
-                                        g.FillRectangle(brush, 0, offsetY, totalWidth, hsepLineWidth); // Horizontal separator line
+                                        g.FillRectangle(brush, 0, offsetY, totalWidth, lineheight); // Horizontal separator line
                                     }
-                                    offsetY += hsepLineWidth; // Add space for the line
+                                    offsetY += lineheight; // Add space for the line
                                 }
                             }
                         }
@@ -468,7 +463,6 @@ namespace EzModLib
         public string CombineImagesVerticallyStretch(string imagePathsCommaSeparated, string outputPath, int lineheight, int returnMode, float horizontalScaleFactor, float verticalScaleFactor)
         {
             var imagePaths = imagePathsCommaSeparated.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(path => path.Trim()).ToArray();
-            var hsepLineWidth = lineheight;
 
             var sizes = new List<(int Width, int Height)>();
 
@@ -482,7 +476,7 @@ namespace EzModLib
                 }
             }
 
-            int totalHeight = sizes.Sum(size => size.Height) + (hsepLineWidth * (imagePaths.Length - 1));
+            int totalHeight = sizes.Sum(size => size.Height) + (lineheight * (imagePaths.Length - 1));
             int maxWidth = sizes.Max(size => size.Width);
 
             using (var finalImage = new Bitmap(maxWidth, totalHeight))
@@ -505,9 +499,9 @@ namespace EzModLib
                             {
                                 using (var brush = new SolidBrush(Color.DarkGray))
                                 {
-                                    g.FillRectangle(brush, 0, offsetY, maxWidth, hsepLineWidth); // Horizontal separator line
+                                    g.FillRectangle(brush, 0, offsetY, maxWidth, lineheight); // Horizontal separator line
                                 }
-                                offsetY += hsepLineWidth; // Add space for the line
+                                offsetY += lineheight; // Add space for the line
                             }
                         }
                     }
@@ -538,7 +532,6 @@ namespace EzModLib
         public string CombineImagesVerticallyStretchCrop(string imagePathsCommaSeparated, string outputPath, int lineheight, int returnMode, float horizontalScaleFactor, float verticalScaleFactor, int whitePxHeight)
         {
             var imagePaths = imagePathsCommaSeparated.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(path => path.Trim()).ToArray();
-            var hsepLineWidth = lineheight;
 
             var sizes = new List<(int Width, int Height)>();
             var croppedImages = new List<Image>();
@@ -556,7 +549,7 @@ namespace EzModLib
                 }
             }
 
-            int totalHeight = sizes.Sum(size => size.Height) + (hsepLineWidth * (imagePaths.Length - 1));
+            int totalHeight = sizes.Sum(size => size.Height) + (lineheight * (imagePaths.Length - 1));
             int maxWidth = sizes.Max(size => size.Width);
 
             using (var finalImage = new Bitmap(maxWidth, totalHeight))
@@ -575,9 +568,9 @@ namespace EzModLib
                         {
                             using (var brush = new SolidBrush(Color.DarkGray))
                             {
-                                g.FillRectangle(brush, 0, offsetY, maxWidth, hsepLineWidth); // Horizontal separator line
+                                g.FillRectangle(brush, 0, offsetY, maxWidth, lineheight); // Horizontal separator line
                             }
-                            offsetY += hsepLineWidth; // Add space for the line
+                            offsetY += lineheight; // Add space for the line
                         }
 
                         img.Dispose(); // Dispose each image after drawing it
@@ -690,8 +683,7 @@ namespace EzModLib
         public string CombineImagesVerticallyStretch_bak(string imagePathsCommaSeparated, string outputPath, int lineheight, int returnMode, float horizontalScaleFactor, float verticalScaleFactor)
         {
             var imagePaths = imagePathsCommaSeparated.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(path => path.Trim()).ToArray();
-            var hsepLineWidth = lineheight;
-            int totalHeight = (int)(imagePaths.Sum(path => { using (var image = Image.FromFile(path)) { return image.Height * verticalScaleFactor; } }) + hsepLineWidth * (imagePaths.Length - 1));
+            int totalHeight = (int)(imagePaths.Sum(path => { using (var image = Image.FromFile(path)) { return image.Height * verticalScaleFactor; } }) + lineheight * (imagePaths.Length - 1));
             int maxWidth = (int)imagePaths.Max(path => { using (var image = Image.FromFile(path)) { return image.Width * horizontalScaleFactor; } });
 
             using (var finalImage = new Bitmap(maxWidth, totalHeight))
@@ -714,9 +706,9 @@ namespace EzModLib
                             {
                                 using (var brush = new SolidBrush(Color.DarkGray))
                                 {
-                                    g.FillRectangle(brush, 0, offsetY, maxWidth, hsepLineWidth); // Horizontal separator line
+                                    g.FillRectangle(brush, 0, offsetY, maxWidth, lineheight); // Horizontal separator line
                                 }
-                                offsetY += hsepLineWidth; // Add space for the line
+                                offsetY += lineheight; // Add space for the line
                             }
                         }
                     }

@@ -246,9 +246,7 @@ namespace EzModLib35 {
                 process.WaitForExit();
 
 
-                string output = outputBuilder.ToString() + "\n" + errorBuilder.ToString();
-
-                return output;
+                return outputBuilder.ToString() + "\n" + errorBuilder.ToString();
             }
 
 
@@ -283,7 +281,7 @@ namespace EzModLib35 {
                 double fractionCompleted = e.PercentDone / 100.0;
                 TimeSpan estimatedTotalTime = fractionCompleted > 0 ? TimeSpan.FromTicks((long)(elapsedTime.Ticks / fractionCompleted)) : elapsedTime;
                 TimeSpan remainingTime = estimatedTotalTime - elapsedTime;
-                reportProgress((int)e.PercentDone, remainingTime);
+                reportProgress(e.PercentDone, remainingTime);
             };
 
             try {

@@ -23,7 +23,7 @@ namespace EzModLib35
             Color strokeColor = Color.FromArgb(strokeColorValue);
             SvgDocument svgDoc = SvgDocument.Open(inputFilePath);
 
-            ChangeBaseColor(svgDoc, baseColor, lighterBaseColor , applyGradient,baseColorValue);
+            ChangeBaseColor(svgDoc, baseColor, lighterBaseColor, applyGradient);
             
             if (strokeWidth >= 0)
             {
@@ -50,7 +50,7 @@ namespace EzModLib35
             return "done!";
         }
 
-        private void ChangeBaseColor(SvgElement element, Color startColor,Color endColor, bool applyGradient,int StartColorValue)
+        private void ChangeBaseColor(SvgElement element, Color startColor, Color endColor, bool applyGradient)
         {
             SvgVisualElement visualElement = element as SvgVisualElement;
             if (visualElement != null)
@@ -75,7 +75,7 @@ namespace EzModLib35
 
             foreach (var child in element.Children)
             {
-                ChangeBaseColor(child, startColor, endColor, applyGradient, StartColorValue);
+                ChangeBaseColor(child, startColor, endColor, applyGradient);
             }
         }
 
@@ -165,12 +165,12 @@ namespace EzModLib35
 
         static Color CombineColors(Color baseColor, Color overlay)
         {
-            float num = overlay.A / 255.0f; // Normalize overlay's alpha
+            float alpha = overlay.A / 255.0f; // Normalize overlay's alpha
 
             // Blend colors based on normalized alpha
-            int resultR = (int)(baseColor.R * (1 - num) + overlay.R * num);
-            int resultG = (int)(baseColor.G * (1 - num) + overlay.G * num);
-            int resultB = (int)(baseColor.B * (1 - num) + overlay.B * num);
+            int resultR = (int)(baseColor.R * (1 - alpha) + overlay.R * alpha);
+            int resultG = (int)(baseColor.G * (1 - alpha) + overlay.G * alpha);
+            int resultB = (int)(baseColor.B * (1 - alpha) + overlay.B * alpha);
 
             return Color.FromArgb(baseColor.A, resultR, resultG, resultB);
         }
@@ -241,12 +241,12 @@ namespace EzModLib35
         private static void AddOutline(SvgElement element, float strokeWidth, SvgPaintServer strokeColor)
         {
             // Check if the element is a visual element (e.g., a path)
-            var visualElement = element as SvgPath;
-            if (visualElement != null)
+            var svgPath = element as SvgPath;
+            if (svgPath != null)
             {
                 // Change the stroke (outline) width and Color of the element
-                visualElement.StrokeWidth = strokeWidth;
-                visualElement.Stroke = strokeColor;
+                svgPath.StrokeWidth = strokeWidth;
+                svgPath.Stroke = strokeColor;
             }
 
             // Recursively apply the outline to child elements
@@ -270,7 +270,6 @@ namespace EzModLib35
                                                       .Select(path => path.Trim())
                                                       .ToArray();
 
-            int lineHeight = lineWidth;
             List<(int width, int height)> imageSizes = new List<(int width, int height)>();
 
             // 获取每张图片的宽高并应用缩放因子
@@ -284,7 +283,7 @@ namespace EzModLib35
                 }
             }
 
-            int totalWidth = imageSizes.Sum(size => size.width) + lineHeight * (paths.Length - 1);
+            int totalWidth = imageSizes.Sum(size => size.width) + lineWidth * (paths.Length - 1);
             int maxHeight = imageSizes.Max(size => size.height);
 
             using (Bitmap combinedBitmap = new Bitmap(totalWidth, maxHeight))
@@ -306,9 +305,9 @@ namespace EzModLib35
                             {
                                 using (Brush brush = new SolidBrush(Color.DarkGray))
                                 {
-                                    graphics.FillRectangle(brush, offsetX, 0, lineHeight, maxHeight);
+                                    graphics.FillRectangle(brush, offsetX, 0, lineWidth, maxHeight);
                                 }
-                                offsetX += lineHeight;
+                                offsetX += lineWidth;
                             }
                         }
                     }
@@ -348,11 +347,10 @@ namespace EzModLib35
                                                       .Select(path => path.Trim())
                                                       .ToArray();
 
-            int lineHeight = lineheight;
             using (Image first = Image.FromFile(paths[0]))
             {
                 int combinedWidth = first.Width; // Assuming all images have the same width
-                int combinedHeight = paths.Sum(path => { using (Image img = Image.FromFile(path)) { return img.Height; } }) + lineHeight * (paths.Length - 1);
+                int combinedHeight = paths.Sum(path => { using (Image img = Image.FromFile(path)) { return img.Height; } }) + lineheight * (paths.Length - 1);
 
                 using (Bitmap combinedBitmap = new Bitmap(combinedWidth, combinedHeight))
                 {
@@ -370,9 +368,9 @@ namespace EzModLib35
                                 {
                                     using (Brush brush = new SolidBrush(Color.DarkGray))
                                     {
-                                        graphics.FillRectangle(brush, 0, offsetY, combinedWidth, lineHeight);
+                                        graphics.FillRectangle(brush, 0, offsetY, combinedWidth, lineheight);
                                     }
-                                    offsetY += lineHeight;
+                                    offsetY += lineheight;
                                 }
                             }
                         }
@@ -482,7 +480,6 @@ namespace EzModLib35
                                                       .Select(path => path.Trim())
                                                       .ToArray();
 
-            int lineHeight = lineheight;
             List<(int width, int height)> imageSizes = new List<(int width, int height)>();
 
             // Get dimensions of each image, applying scale factors
@@ -497,7 +494,7 @@ namespace EzModLib35
             }
 
             // Calculate dimensions for the combined image
-            int combinedHeight = imageSizes.Sum(size => size.height) + lineHeight * (paths.Length - 1);
+            int combinedHeight = imageSizes.Sum(size => size.height) + lineheight * (paths.Length - 1);
             int combinedWidth = imageSizes.Max(size => size.width);
 
             using (Bitmap combinedBitmap = new Bitmap(combinedWidth, combinedHeight))
@@ -518,9 +515,9 @@ namespace EzModLib35
                             {
                                 using (Brush brush = new SolidBrush(Color.DarkGray))
                                 {
-                                    graphics.FillRectangle(brush, 0, offsetY, combinedWidth, lineHeight);
+                                    graphics.FillRectangle(brush, 0, offsetY, combinedWidth, lineheight);
                                 }
-                                offsetY += lineHeight;
+                                offsetY += lineheight;
                             }
                         }
                     }
@@ -563,7 +560,6 @@ namespace EzModLib35
                                                       .Select(path => path.Trim())
                                                       .ToArray();
 
-            int lineHeight = lineheight;
             List<(int width, int height)> imageSizes = new List<(int width, int height)>();
             List<Image> processedImages = new List<Image>();
 
@@ -581,7 +577,7 @@ namespace EzModLib35
                 }
             }
 
-            int combinedHeight = imageSizes.Sum(size => size.height) + lineHeight * (paths.Length - 1);
+            int combinedHeight = imageSizes.Sum(size => size.height) + lineheight * (paths.Length - 1);
             int combinedWidth = imageSizes.Max(size => size.width);
 
             using (Bitmap combinedBitmap = new Bitmap(combinedWidth, combinedHeight))
@@ -599,9 +595,9 @@ namespace EzModLib35
                         {
                             using (Brush brush = new SolidBrush(Color.DarkGray))
                             {
-                                graphics.FillRectangle(brush, 0, offsetY, combinedWidth, lineHeight);
+                                graphics.FillRectangle(brush, 0, offsetY, combinedWidth, lineheight);
                             }
-                            offsetY += lineHeight;
+                            offsetY += lineheight;
                         }
 
                         img.Dispose();  // Dispose of each processed image to free resources
@@ -718,8 +714,7 @@ namespace EzModLib35
                                                       .Select(path => path.Trim())
                                                       .ToArray();
 
-            int lineHeight = lineheight;
-            int totalHeight = (int)(paths.Sum(path => { using (Image img = Image.FromFile(path)) { return img.Height * verticalScaleFactor; } }) + lineHeight * (paths.Length - 1));
+            int totalHeight = (int)(paths.Sum(path => { using (Image img = Image.FromFile(path)) { return img.Height * verticalScaleFactor; } }) + lineheight * (paths.Length - 1));
             int maxWidth = (int)paths.Max(path => { using (Image img = Image.FromFile(path)) { return img.Width * horizontalScaleFactor; } });
 
             using (Bitmap combinedBitmap = new Bitmap(maxWidth, totalHeight))
@@ -740,9 +735,9 @@ namespace EzModLib35
                             {
                                 using (Brush brush = new SolidBrush(Color.DarkGray))
                                 {
-                                    graphics.FillRectangle(brush, 0, offsetY, maxWidth, lineHeight);
+                                    graphics.FillRectangle(brush, 0, offsetY, maxWidth, lineheight);
                                 }
-                                offsetY += lineHeight;
+                                offsetY += lineheight;
                             }
                         }
                     }
